@@ -63,6 +63,7 @@ public partial class MainView : UserControl
     public MainView()
     {
         InitializeComponent();
+        _baseUrl = Environment.GetEnvironmentVariable("INSTALLER_BASE_URL") ?? _baseUrl;
     }
     
     internal void AddArgs(string[] args, Settings settings)
