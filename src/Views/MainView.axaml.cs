@@ -73,7 +73,7 @@ public partial class MainView : UserControl
         {
             installPathBox.Text = args[0];
             _pathFromArgs = !string.IsNullOrEmpty(installPathBox.Text);
-            SetInstallBtnValidity(Directory.Exists(installPathBox.Text));
+            SetInstallBtnValidity(Directory.Exists(installPathBox.Text) && _remoteOk);
             SetLaunchBtnValidity(Directory.Exists(installPathBox.Text)
                                  && File.Exists(GetFinalExecutablePath(args[0])));
         }
@@ -132,6 +132,7 @@ public partial class MainView : UserControl
             try
             {
                 var resp = await _client.GetAsync(_baseUrl + _version);
+                resp.EnsureSuccessStatusCode();
 
                 var fileContent = await resp.Content.ReadAsStringAsync();
                 _fileContent = fileContent;
@@ -149,7 +150,8 @@ public partial class MainView : UserControl
                     {
                         var version = v[1..];
                         var urlOfFileToCheck = _baseUrl + string.Format(_serverFilePattern, version);
-                        var serverRep = await _client.SendAsync(new HttpRequestMessage(HttpMethod.Head, urlOfFileToCheck));
+                        using var request = new HttpRequestMessage(HttpMethod.Head, urlOfFileToCheck);
+                        using var serverRep = await _client.SendAsync(request);
                         if (serverRep.IsSuccessStatusCode)
                         {
                             versionsValid.Insert(versionsValid.Count,version);
@@ -255,7 +257,7 @@ public partial class MainView : UserControl
         var split = _fileContent.Split('\n');
         foreach (var s in split)
         {
-            if (s.Contains(_updatedVersion))
+            if (Versions(s).Select(v => v[1..]).Contains(_updatedVersion))
             {
                 changeLog += s + "\n";
                 continue;

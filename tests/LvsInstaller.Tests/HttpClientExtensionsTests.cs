@@ -33,7 +33,7 @@ public class HttpClientExtensionsTests
     static readonly byte[] Data = Enumerable.Range(0, 10000).Select(i => (byte)i).ToArray();
 
     [Fact]
-    public async Task DownloadAsync_reports_fractions_ending_at_1_and_returns_errors_as_text()
+    public async Task DownloadAsync_reports_fractions_ending_at_1_and_returns_errors_and_error_statuses_as_text()
     {
         using var server = new FolderServer();
         File.WriteAllBytes(Path.Combine(server.Folder, "package.zip"), Data);
@@ -45,6 +45,8 @@ public class HttpClientExtensionsTests
         Assert.Equal(Data, destination.ToArray());
         Assert.Contains(1f, progress.Values);
         Assert.All(progress.Values, value => Assert.InRange(value, 0f, 1f));
+
+        Assert.NotEqual("", await client.DownloadAsync(server.BaseUrl + "missing.zip", new MemoryStream()));
 
         server.Dispose();
         Assert.NotEqual("", await client.DownloadAsync(server.BaseUrl + "package.zip", new MemoryStream()));

@@ -13,7 +13,7 @@ namespace LvsInstaller.Tests;
 
 public class InstallerTests : IDisposable
 {
-    const string VersionList = "v2.0\n- New export dialog\nv1.5\n- Never packaged\nv1.0\n- First release\n";
+    const string VersionList = "v2.0\n- New export dialog\n- Opens 1.0 projects\nv1.5\n- Never packaged\nv1.0\n- First release\n";
     const string SupportEmail = "support@vendor.example";
     readonly FolderServer _server = new();
     readonly string _installFolder = Directory.CreateTempSubdirectory().FullName;
@@ -51,7 +51,7 @@ public class InstallerTests : IDisposable
         var view = TestApp.Open(new MainView.Settings(), _installFolder);
         var combo = view.Get<ComboBox>("updatedVersionCombo");
         var changelog = view.Get<TextBlock>("currentVersionChangeLog");
-        await TestApp.Until(() => changelog.Text?.Trim() == "v2.0\n- New export dialog");
+        await TestApp.Until(() => changelog.Text?.Trim() == "v2.0\n- New export dialog\n- Opens 1.0 projects");
         Assert.Equal(["2.0", "1.0"], combo.Items);
         Assert.Equal("2.0", combo.SelectedItem);
         Assert.True(view.Get<Button>("installBtn").IsEnabled);
@@ -72,7 +72,7 @@ public class InstallerTests : IDisposable
         Click(install);
         await TestApp.Until(() => view.Get<TextBlock>("currentVersionText").Text == "v2.0");
         Assert.True(File.Exists(Path.Combine(_installFolder, "LyricVideoStudio.linux")));
-        Assert.Equal(1, view.Get<ProgressBar>("progress").Value);
+        await TestApp.Until(() => view.Get<ProgressBar>("progress").Value == 1);
         Assert.True(open.IsEnabled);
 
         Click(open);
@@ -115,7 +115,9 @@ public class InstallerTests : IDisposable
         File.WriteAllText(Path.Combine(_server.Folder, "LyricVideoStudio_linux_2.0.zip"), "not a zip");
         var view = TestApp.Open(new MainView.Settings(), _installFolder);
         var install = view.Get<Button>("installBtn");
-        await TestApp.Until(() => install.IsEnabled);
+        await TestApp.Until(() => install.IsEnabled && !string.IsNullOrEmpty(view.Get<TextBlock>("currentVersionChangeLog").Text));
+        // The start runs its check twice; the later one clears the error text, so it must end first.
+        await Task.Delay(250);
 
         Click(install);
         await TestApp.Until(() => ErrorText(view).StartsWith(Locs.ErrorDownloadingThePackageResContactSupport_updatedVersion.Split("{0}")[0]));

@@ -32,6 +32,7 @@ namespace LyricVideoStudio.Utilities
             {
                 using (var response = await client.GetAsync(requestUri, HttpCompletionOption.ResponseHeadersRead))
                 {
+                    response.EnsureSuccessStatusCode();
                     var contentLength = response.Content.Headers.ContentLength;
 
                     using (var download = await response.Content.ReadAsStreamAsync(cancellationToken))
@@ -100,6 +101,7 @@ namespace LyricVideoStudio.Utilities
                     retryAttempts--;
                     try
                     {
+                        bytesRead = 0;
                         bytesRead = await source.ReadAsync(buffer, 0, buffer.Length, cancellationToken).ConfigureAwait(false);
                         await destination.WriteAsync(buffer, 0, bytesRead, cancellationToken).ConfigureAwait(false);
                         totalBytesRead += bytesRead;
