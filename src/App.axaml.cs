@@ -23,11 +23,11 @@ public partial class App : Application
         MainView.Settings? settings = null;
         // The options file is JSON despite its extension; a missing or unreadable file leaves
         // settings null and the default culture in place.
-        if (File.Exists("./lvsInstallerOptions.ini"))
+        if (File.Exists(MainView.SimpleSettings))
         {
             try
             {
-                settings = JsonSerializer.Deserialize<MainView.Settings>(File.ReadAllText("./lvsInstallerOptions.ini"));
+                settings = JsonSerializer.Deserialize<MainView.Settings>(File.ReadAllText(MainView.SimpleSettings));
             }
             catch (Exception)
             {
