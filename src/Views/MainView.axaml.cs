@@ -134,8 +134,7 @@ public partial class MainView : UserControl
                 var resp = await _client.GetAsync(_baseUrl + _version);
                 resp.EnsureSuccessStatusCode();
 
-                var fileContent = await resp.Content.ReadAsStringAsync();
-                _fileContent = fileContent;
+                _fileContent = await resp.Content.ReadAsStringAsync();
                 if (string.IsNullOrEmpty(_fileContent))
                 {
                     await Dispatcher.UIThread.InvokeAsync(() => errroLabel.Text = string.Format(Locs.ErrorReadingVersionTextContactSupport_supportEmail, _supportEmail));
@@ -154,7 +153,7 @@ public partial class MainView : UserControl
                         using var serverRep = await _client.SendAsync(request);
                         if (serverRep.IsSuccessStatusCode)
                         {
-                            versionsValid.Insert(versionsValid.Count,version);
+                            versionsValid.Add(version);
                             _remoteOk = true;
                         }
                     }
@@ -289,8 +288,7 @@ public partial class MainView : UserControl
                 pickOptions.Title = Locs.PickFolderToExtractTheBinaries;
                 try
                 {
-                    var result = await tp.StorageProvider.OpenFolderPickerAsync(pickOptions);
-                    return result;
+                    return await tp.StorageProvider.OpenFolderPickerAsync(pickOptions);
                 }
                 catch (Exception ex)
                 {
@@ -299,8 +297,7 @@ public partial class MainView : UserControl
             });
             if (res is not null && res.Any())
             {
-                var result = res.First().TryGetLocalPath();
-                var finalPath = result.ToString();
+                var finalPath = res.First().TryGetLocalPath();
                 if (!Directory.Exists(finalPath))
                 {
                     Directory.CreateDirectory(finalPath);
