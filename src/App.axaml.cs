@@ -85,8 +85,8 @@ public partial class App : Application
     /// Must be called before framework initialization completes, or the main window is created with
     /// null arguments.
     /// </summary>
-    public static void AddArgs(string[] a)
+    public static void AddArgs(string[] arguments)
     {
-        args = a;
+        args = arguments;
     }
 }
