@@ -7,12 +7,12 @@ public partial class MainWindow : Window
     readonly string[] args;
     readonly MainView.Settings settings;
 
-    #pragma warning disable CS8766
+    #pragma warning disable CS8618
     /// <summary>
     /// Builds no content and leaves args and settings unset.
     /// </summary>
     public MainWindow() 
-    #pragma warning restore CS8766
+    #pragma warning restore CS8618
     {
     }
 
