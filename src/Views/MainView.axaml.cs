@@ -460,7 +460,7 @@ public partial class MainView : UserControl
     }
     
 
-    public class Settings()
+    public class Settings
     {
         public string LastPath {get;set;}
         public bool SaveDesktopIcon {get;set;}
